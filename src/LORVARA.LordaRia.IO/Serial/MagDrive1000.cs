@@ -200,7 +200,7 @@ namespace LORVARA.LordaRia.IO.Serial
 
         public static int GetCheckSum(byte b0, byte b1)
         {
-            return b0 + b1;
+            return (b0 + b1) % 256;
         }
 
         public static byte GetCheckSum(byte b0, byte b1, byte b2)
