@@ -16,7 +16,7 @@ namespace LORVARA.LordaRia.IO.Serial
         /// </summary>
         private IntPtr scanner;
 
-        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "_CreateOMRONScannerV400@24", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "CreateOMRONScannerV400", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
         private static extern IntPtr CreateOMRONScannerV400(
             string portName,
             uint baudRate,
@@ -25,40 +25,40 @@ namespace LORVARA.LordaRia.IO.Serial
             byte stopBits,
             string eot);
 
-        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "_DisposeOMRONScannerV400@4", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "DisposeOMRONScannerV400", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
         private static extern void DisposeScanner(IntPtr scanner);
 
         private delegate void NewReceivedDataDelegate(IntPtr newValue, int length);
         private readonly NewReceivedDataDelegate NewReceivedDataDelegateRef;
 
-        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "_SetOMRONScannerV400InstanceReadCallback@8", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "SetOMRONScannerV400InstanceReadCallback", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
         private static extern void SetScannerInstanceReadCallback(IntPtr scanner, NewReceivedDataDelegate NewReadValueCallback);
 
-        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "_ConnectOMRONScannerV400Instance@4", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "ConnectOMRONScannerV400Instance", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
         [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool ConnectScanner(IntPtr scanner);
 
-        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "_DisconnectOMRONScannerV400Instance@4", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "DisconnectOMRONScannerV400Instance", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
         [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool DisconnectScanner(IntPtr scanner);
 
-        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "_OMRONScannerV400InstanceSendData@8", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "OMRONScannerV400InstanceSendData", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
         [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool ScannerSendData(IntPtr scanner,
             string data);
 
-        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "_OMRONScannerV400InstanceSendDataWithResponse@16", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "OMRONScannerV400InstanceSendDataWithResponse", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
         [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool ScannerSendDataWithResponse(IntPtr scanner,
             string data,
-            char[] response, int length);
+            [In, Out] char[] response, int length);
 
-        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "_OMRONScannerV400InstanceReadCode@12", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "OMRONScannerV400InstanceReadCode", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
         [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool ScannerReadCode(IntPtr scanner,
-            char[] response, int length);
+            [In, Out] char[] response, int length);
 
-        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "_OMRONScannerV400InstanceIsConnected@4", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("LORVARA.LordaRia.Native.IO.Serial.dll", EntryPoint = "OMRONScannerV400InstanceIsConnected", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
         [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool ScannerIsConnected(IntPtr scanner);
 
