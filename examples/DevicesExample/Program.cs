@@ -13,8 +13,8 @@ using (var plc = new PLCCP1H(handler, Path.Combine(folder, "cp1h")))
 {
     plc.Connect();
     Console.WriteLine($"CP1H WriteDM 0100 = 1234 (hex): {await plc.WriteDM(0, "100", "1234")}");
-    Console.WriteLine($"CP1H ReadDM 0100: {await plc.ReadDM(0, "100")}");
-    Console.WriteLine($"CP1H ReadDMs 00FF..0101: {string.Join(", ", await plc.ReadDMs(0, "FF", 3))}");
+    Console.WriteLine($"CP1H ReadDM 0100 (decimal): {await plc.ReadDM(0, "100")}");
+    Console.WriteLine($"CP1H ReadDMs 00FF..0101 (decimal): {string.Join(", ", await plc.ReadDMs(0, "FF", 3))}");
     plc.Disconnect();
 }
 
