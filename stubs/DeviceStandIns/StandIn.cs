@@ -38,7 +38,7 @@ namespace DeviceStandIns
 
         protected static int TextFrameLength(List<byte> received) => received.IndexOf((byte)'\r') + 1;
 
-        protected static byte[] Text(string text) => text == null ? null : Encoding.ASCII.GetBytes(text);
+        protected static byte[] Text(string text) => Encoding.ASCII.GetBytes(text);
 
         private void Port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {

@@ -19,6 +19,7 @@ namespace LORVARA.Tests
         private readonly DirectoryInfo _folder = Directory.CreateTempSubdirectory();
         private readonly VirtualPair _pair;
         private readonly SerialPort _device;
+        private readonly RecordingExceptionHandler _handler = new RecordingExceptionHandler();
         private readonly PLCCP1H _plc;
 
         public COMPortTests()
@@ -26,7 +27,7 @@ namespace LORVARA.Tests
             _pair = new VirtualPair(_folder.FullName, "cp1h");
             _device = new SerialPort(_pair.DeviceEnd) { ReadTimeout = 5000 };
             _device.Open();
-            _plc = new PLCCP1H(new RecordingExceptionHandler(), _pair.DriverEnd);
+            _plc = new PLCCP1H(_handler, _pair.DriverEnd);
             Assert.True(_plc.Connect());
         }
 
@@ -69,12 +70,13 @@ namespace LORVARA.Tests
         }
 
         [Fact]
-        public async Task ClosedPort_SendsNothing()
+        public async Task ClosedPort_SendsNothing_AndHandsTheErrorToTheHandler()
         {
             _plc.Disconnect();
 
             Assert.False(_plc.SendData("@00RD00100001"));
             Assert.Null(await _plc.SendDataWithResponseAsync("@00RD00100001"));
+            Assert.NotEmpty(_handler.Exceptions);
         }
 
         [Fact]
