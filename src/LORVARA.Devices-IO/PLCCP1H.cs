@@ -150,7 +150,7 @@ namespace LORVARA.LordaRia.IO.Serial
                 while (startAddressHEX.Length < 4)
                     startAddressHEX = "0" + startAddressHEX;
 
-                string compiledMessage = "@" + unitNumber.ToString("00") + "RD" + startAddressHEX + numberOfDM.ToString("X4");
+                string compiledMessage = "@" + unitNumber.ToString("00") + "RD" + startAddressHEX + numberOfDM.ToString("0000");
 
                 var sendDataWithResponseAsync = await SendDataWithResponseAsync(compiledMessage);
                 string rawResponse = sendDataWithResponseAsync?.Message;

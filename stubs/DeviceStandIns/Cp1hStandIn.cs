@@ -27,8 +27,9 @@ namespace DeviceStandIns
             if (Fcs(request.Substring(0, request.Length - 4)) != request.Substring(request.Length - 4, 2))
                 return Text(Frame(header, "13"));
             int address = Hex(text, 0);
-            if (header == "RD" && text.Length == 8)
-                return Text(Frame(header, "00" + string.Concat(Enumerable.Range(address, Hex(text, 4)).Select(i => Dm[i & 0xFFFF].ToString("X4")))));
+            // The word count comes in decimal digits.
+            if (header == "RD" && text.Length == 8 && int.TryParse(text.Substring(4, 4), out int count))
+                return Text(Frame(header, "00" + string.Concat(Enumerable.Range(address, count).Select(i => Dm[i & 0xFFFF].ToString("X4")))));
             if (header == "WD" && text.Length >= 8 && text.Length % 4 == 0)
             {
                 for (int i = 4; i < text.Length; i += 4)

@@ -29,6 +29,11 @@ namespace LORVARA.Tests
 
             Assert.Equal("48879", await _plc.ReadDM(0, "1A"));
             Assert.Equal(new[] { "48879", "2", "0" }, await _plc.ReadDMs(0, "001A", 3));
+
+            _standIn.Dm[0x2B] = 7;
+            string[] twelveWords = await _plc.ReadDMs(0, "20", 12);
+            Assert.Equal(12, twelveWords?.Length);
+            Assert.Equal("7", twelveWords[11]);
         }
 
         [Fact]
