@@ -90,6 +90,42 @@ namespace LORVARA.Tests
             Assert.Null(await word);
         }
 
+        [Fact]
+        public void TwoRequestsFromAUiThread_BothGetTheirAnswers()
+        {
+            var queue = new BlockingCollection<Action>();
+            string[] words = null;
+            var uiThread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new QueueContext(queue));
+                Task<string[]> both = Task.WhenAll(_plc.ReadDM(0, "10"), _plc.ReadDM(0, "11"));
+                while (!both.IsCompleted && queue.TryTake(out Action work, 5000))
+                    work();
+                words = both.IsCompleted ? both.Result : null;
+            }) { IsBackground = true };
+            uiThread.Start();
+
+            Assert.Equal("@00RD0010000156*", _device.ReadTo("\r"));
+            _device.Write("@00RD00002A25*\r");
+            Assert.Equal("@00RD0011000157*", _device.ReadTo("\r"));
+            _device.Write("@00RD00002B24*\r");
+
+            Assert.True(uiThread.Join(5000));
+            Assert.Equal(new[] { "42", "43" }, words);
+        }
+
+        /// <summary>
+        /// A UI thread's context: continuations run one at a time on the thread that takes them from the queue.
+        /// </summary>
+        private sealed class QueueContext : SynchronizationContext
+        {
+            private readonly BlockingCollection<Action> _queue;
+
+            public QueueContext(BlockingCollection<Action> queue) => _queue = queue;
+
+            public override void Post(SendOrPostCallback d, object state) => _queue.Add(() => d(state));
+        }
+
         public void Dispose()
         {
             _plc.Dispose();

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using DeviceStandIns;
 using LORVARA.LordaRia.IO.Serial;
@@ -14,12 +15,13 @@ namespace LORVARA.Tests
     {
         private readonly DirectoryInfo _folder = Directory.CreateTempSubdirectory();
         private readonly MagDriveStandIn _unit;
+        private readonly RecordingExceptionHandler _handler = new RecordingExceptionHandler();
         private readonly MagDrive1000 _magDrive;
 
         public MagDrive1000Tests()
         {
             _unit = new MagDriveStandIn(_folder.FullName);
-            _magDrive = new MagDrive1000(new RecordingExceptionHandler(), _unit.PortName);
+            _magDrive = new MagDrive1000(_handler, _unit.PortName);
         }
 
         [Fact]
@@ -71,6 +73,13 @@ namespace LORVARA.Tests
             Assert.Equal(12.3f, await _magDrive.GetRamFilamentCurrentAsync());
             Assert.Equal((byte)5, await _magDrive.GetRamAddressAsync());
             Assert.Equal((byte)5, await _magDrive.GetEeAddressAsync());
+
+            // Writes go to the addressed unit too: RAM write 128 + 5.
+            var sent = new List<byte[]>();
+            _magDrive.DataSent += (sender, e) => sent.Add(e.RawData);
+            _magDrive.SetPower(850);
+            await _magDrive.SetClearAlarmsAsync();
+            Assert.Equal(new byte[] { 133, 197 }, sent.Select(request => request[0]));
         }
 
         [Fact]
@@ -121,8 +130,31 @@ namespace LORVARA.Tests
                 received.Add(position);
             _magDrive.AutoUpdate = false;
 
+            // Off means off: no requests left waiting to go out.
+            Thread.Sleep(500);
+            while (positions.TryTake(out _))
+            {
+            }
+            Assert.False(positions.TryTake(out _, 300));
+
             byte[] cycle = { 8, 24, 25, 46, 59, 48, 49, 50, 51, 52, 53, 54, 55, 56, 57, 35, 43, 57, 59, 71 };
             Assert.Equal(cycle, received);
+        }
+
+        [Fact]
+        public void Dispose_WithAutoUpdateOn_StopsTheCycle()
+        {
+            _magDrive.ReceiveTimeout = 200;
+            Assert.True(_magDrive.Connect());
+            _magDrive.AutoUpdate = true;
+            Thread.Sleep(200);
+
+            _magDrive.Dispose();
+            Thread.Sleep(1000);
+            int handled = _handler.Exceptions.Count;
+            Thread.Sleep(300);
+
+            Assert.Equal(handled, _handler.Exceptions.Count);
         }
 
         public void Dispose()

@@ -160,7 +160,7 @@ namespace LORVARA.LordaRia.IO.Serial
 
         private async Task<NetworkDataEventArgs> RequestAsync(Func<bool> send)
         {
-            _requestLock.Wait();
+            await _requestLock.WaitAsync();
             var response = new TaskCompletionSource<NetworkDataEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
             EventHandler<NetworkDataEventArgs> onResponse = (sender, e) => response.TrySetResult(e);
             DataReceived += onResponse;

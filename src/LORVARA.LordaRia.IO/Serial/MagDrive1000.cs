@@ -210,7 +210,7 @@ namespace LORVARA.LordaRia.IO.Serial
 
         public void SetPowerOff()
         {
-            SendQueue.Enqueue(() => _SetPowerOff());
+            lock (LockSendQueue) { SendQueue.Enqueue(() => _SetPowerOff()); }
         }
 
         private void _SetPowerOff()
@@ -230,7 +230,7 @@ namespace LORVARA.LordaRia.IO.Serial
                 if (power < 0 || power > MaxPower)
                     return;
                 byte bPower = Convert.ToByte(power / 10);
-                Task.Run(() => SendRequest(RamWrite, WriteRamPower, bPower)).Wait();
+                Task.Run(() => SendRequest((byte)(RamWrite + Address), WriteRamPower, bPower)).Wait();
             }
             catch (Exception ex)
             {
@@ -245,7 +245,7 @@ namespace LORVARA.LordaRia.IO.Serial
                 if (power >= 0 && power <= MaxPower)
                 {
                     byte bPower = Convert.ToByte(power / 10);
-                    await SendRequest(RamWrite, WriteRamPower, bPower);
+                    await SendRequest((byte)(RamWrite + Address), WriteRamPower, bPower);
                 }
             }
             catch (Exception ex)
@@ -256,12 +256,12 @@ namespace LORVARA.LordaRia.IO.Serial
 
         public void SetClearAlarms()
         {
-            Task.Run(() => SendRequest(EeWrite, EeAlarms, 0x00)).Wait();
+            Task.Run(() => SendRequest((byte)(EeWrite + Address), EeAlarms, 0x00)).Wait();
         }
 
         public async Task SetClearAlarmsAsync()
         {
-            await SendRequest(EeWrite, EeAlarms, 0x00);
+            await SendRequest((byte)(EeWrite + Address), EeAlarms, 0x00);
         }
 
         public void SetClearRestarts()
@@ -271,7 +271,7 @@ namespace LORVARA.LordaRia.IO.Serial
 
         public async Task<byte?> SetClearRestartsAsync()
         {
-            return await SendRequest(EeWrite, EeRestarts, 0x00);
+            return await SendRequest((byte)(EeWrite + Address), EeRestarts, 0x00);
         }
 
         public void SetFilamentCurrentPowerSetting(int range, double current)
@@ -284,7 +284,7 @@ namespace LORVARA.LordaRia.IO.Serial
             try
             {
                 byte bCurrent = Convert.ToByte(current * 10);
-                return await SendRequest(EeWrite, EeFilamentCurrentPowerSetting[range], bCurrent);
+                return await SendRequest((byte)(EeWrite + Address), EeFilamentCurrentPowerSetting[range], bCurrent);
             }
             catch (Exception ex)
             {
@@ -402,7 +402,7 @@ namespace LORVARA.LordaRia.IO.Serial
 
         private void SendAndReceiveCycle()
         {
-            List<Action> actions = new List<Action>
+            List<Func<Task>> actions = new List<Func<Task>>
             {
                 async () => await GetEeAddressAsync(),
                 async () => await GetEeAlarmsAsync(),
@@ -428,12 +428,12 @@ namespace LORVARA.LordaRia.IO.Serial
 
             while (SendAndReceive)
             {
-                while (AutoUpdate)
+                while (AutoUpdate && SendAndReceive)
                 {
-                    foreach (Action action in actions)
+                    foreach (Func<Task> action in actions)
                     {
-                        action();
-                        if (!AutoUpdate)
+                        action().Wait();
+                        if (!AutoUpdate || !SendAndReceive)
                             break;
                         SendOperations();
                     }
@@ -447,8 +447,10 @@ namespace LORVARA.LordaRia.IO.Serial
         {
             while (SendQueue.Count != 0)
             {
-                SendQueue.Peek()();
-                SendQueue.Dequeue();
+                Action operation;
+                lock (LockSendQueue) { operation = SendQueue.Peek(); }
+                operation();
+                lock (LockSendQueue) { SendQueue.Dequeue(); }
             }
         }
 
