@@ -1,5 +1,4 @@
 using System;
-using LORVARA.LordaRia.IO.Serial;
 using System.Globalization;
 using LORVARA.LordaRia.Shared;
 using System.Threading.Tasks;
@@ -117,8 +116,7 @@ namespace LORVARA.LordaRia.IO.Serial
 
                 string compiledMessage = "@" + unitNumber.ToString("00") + "RD" + addressHEX + "0001";
 
-                var sendDataWithResponseAsync = await SendDataWithResponseAsync(compiledMessage);
-                string rawResponse = sendDataWithResponseAsync?.Message;
+                string rawResponse = (await SendDataWithResponseAsync(compiledMessage))?.Message;
 
                 if (CheckRawResponseOK(rawResponse))
                     return SplitRawResponse(rawResponse, 1)[0];
@@ -152,8 +150,7 @@ namespace LORVARA.LordaRia.IO.Serial
 
                 string compiledMessage = "@" + unitNumber.ToString("00") + "RD" + startAddressHEX + numberOfDM.ToString("0000");
 
-                var sendDataWithResponseAsync = await SendDataWithResponseAsync(compiledMessage);
-                string rawResponse = sendDataWithResponseAsync?.Message;
+                string rawResponse = (await SendDataWithResponseAsync(compiledMessage))?.Message;
 
                 if (CheckRawResponseOK(rawResponse))
                     return SplitRawResponse(rawResponse, numberOfDM);
@@ -190,8 +187,7 @@ namespace LORVARA.LordaRia.IO.Serial
 
                 string compiledMessage = "@" + unitNumber.ToString("00") + "WD" + addressHEX + valueHEX;
 
-                var sendDataWithResponseAsync = await SendDataWithResponseAsync(compiledMessage);
-                string rawResponse = sendDataWithResponseAsync?.Message;
+                await SendDataWithResponseAsync(compiledMessage);
 
                 return true;
             }
@@ -216,8 +212,7 @@ namespace LORVARA.LordaRia.IO.Serial
 
                 for (int i = 0; i <= data.Length - 1; i++)
                 {
-                    char charC = data.Substring(i, 1)[0];
-                    calcSum = ((int)charC) ^ calcSum;
+                    calcSum = data[i] ^ calcSum;
                 }
 
                 string hexResult = calcSum.ToString("X2");
@@ -225,9 +220,9 @@ namespace LORVARA.LordaRia.IO.Serial
 
                 return hexResult;
             }
-            catch (Exception ke)
+            catch (Exception ex)
             {
-                _exceptionHandler.Handle(ke);
+                _exceptionHandler.Handle(ex);
 
                 return null;
             }
@@ -246,8 +241,7 @@ namespace LORVARA.LordaRia.IO.Serial
 
                 for (int i = 0; i <= data.Length - 1; i++)
                 {
-                    char charC = (char)data[i];
-                    calcSum = ((int)charC) ^ calcSum;
+                    calcSum = data[i] ^ calcSum;
                 }
 
                 string hexResult = calcSum.ToString("X2");
@@ -255,9 +249,9 @@ namespace LORVARA.LordaRia.IO.Serial
 
                 return System.Text.Encoding.ASCII.GetBytes(hexResult);
             }
-            catch (Exception ke)
+            catch (Exception ex)
             {
-                _exceptionHandler.Handle(ke);
+                _exceptionHandler.Handle(ex);
 
                 return null;
             }
@@ -270,9 +264,9 @@ namespace LORVARA.LordaRia.IO.Serial
             return false;
         }
 
-        private string[] SplitRawResponse(string rawResponse, ushort numberOfDMHEX)
+        private string[] SplitRawResponse(string rawResponse, ushort numberOfDM)
         {
-            if (rawResponse is null || numberOfDMHEX == 0)
+            if (rawResponse is null || numberOfDM == 0)
                 return null;
 
             if (rawResponse.Length == 0)
@@ -281,9 +275,9 @@ namespace LORVARA.LordaRia.IO.Serial
             try
             {
                 string tempResponse = rawResponse.Substring(7);
-                string[] output = new string[numberOfDMHEX];
+                string[] output = new string[numberOfDM];
 
-                for (int i = 0; i < numberOfDMHEX; i++)
+                for (int i = 0; i < numberOfDM; i++)
                 {
                     output[i] = int.Parse(tempResponse.Substring(0, 4), NumberStyles.HexNumber).ToString();
                     tempResponse = tempResponse.Substring(4);
