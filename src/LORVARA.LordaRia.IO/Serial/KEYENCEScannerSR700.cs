@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using LORVARA.LordaRia.IO.Serial;
 using LORVARA.LordaRia.Shared;
 using System.IO.Ports;
 
@@ -118,7 +117,7 @@ namespace LORVARA.LordaRia.IO.Serial
         }
 
         /// <summary>
-        /// 6. ReadCodeAsync
+        /// Dispara una lectura (LON) y devuelve el código leído; sin respuesta a tiempo envía LOFF y devuelve null
         /// </summary>
         public async Task<string> ReadCodeAsync()
         {
