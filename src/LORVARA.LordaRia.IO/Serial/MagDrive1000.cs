@@ -177,8 +177,7 @@ namespace LORVARA.LordaRia.IO.Serial
             try
             {
                 Port.Write(data, 0, data.Length);
-                var str = Encoding.ASCII.GetString(data);
-                InvokeDataSent(new NetworkDataEventArgs() { Message = str, RawData = data, Action = NetworkAction.Send });
+                InvokeDataSent(new NetworkDataEventArgs() { Message = Encoding.ASCII.GetString(data), RawData = data, Action = NetworkAction.Send });
             }
             catch (Exception ex)
             {
@@ -336,8 +335,7 @@ namespace LORVARA.LordaRia.IO.Serial
 
         public async Task<byte?> GetEeAlarmsAsync()
         {
-            byte? result = await SendRequest((byte)(EeRead + Address), EeAlarms, 0x00);
-            return result;
+            return await SendRequest((byte)(EeRead + Address), EeAlarms, 0x00);
         }
 
         public async Task<byte?> GetEeMaxTemperatureAsync()

@@ -183,9 +183,8 @@ namespace LORVARA.LordaRia.IO.Serial
                 RawData = Encoding.ASCII.GetBytes(data)
             });
             char[] response = new char[2048];
-            int length = 2048;
 
-            if (ScannerSendDataWithResponse(scanner, sendString, response, length))
+            if (ScannerSendDataWithResponse(scanner, sendString, response, response.Length))
             {
                 var result = new NetworkDataEventArgs()
                 {
@@ -215,9 +214,8 @@ namespace LORVARA.LordaRia.IO.Serial
                 RawData = Encoding.ASCII.GetBytes("M\r")
             });
             char[] response = new char[2048];
-            int length = 2048;
 
-            if (ScannerReadCode(scanner, response, length))
+            if (ScannerReadCode(scanner, response, response.Length))
             {
                 return new String(response).Split('\0')[0].Replace(EndOfTransmission, "");
             }
